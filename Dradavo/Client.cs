@@ -160,8 +160,7 @@ internal class Client : Form {
                         if (stream.Length != bytes || BitConverter.ToString(digest.ComputeHash(stream)).Replace("-", "").ToLowerInvariant() != sha) throw new IOException("下载文件校验失败");
                     // The installer receives this process id, and the window closes right after
                     // launching it.
-                    var startInfo = new ProcessStartInfo(installer, "--wait-pid " + Process.GetCurrentProcess().Id) { UseShellExecute = true };
-                    Process.Start(startInfo);
+                    Process.Start(new ProcessStartInfo(installer, "--wait-pid " + Process.GetCurrentProcess().Id) { UseShellExecute = true });
                     Close();
                     return;
                 }
